@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Timers;
-using Windows.Networking.Sockets;
 using SysTimer = System.Timers.Timer;
 using Microsoft.Win32;
 using System.Windows.Forms;

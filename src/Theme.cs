@@ -28,7 +28,7 @@ internal static class Theme
     /// <summary>
     /// Returns a new Font on every call, and the caller owns and disposes it.
     /// </summary>
-    public static Font Ui(float size, FontStyle style = FontStyle.Regular)
+    public static Font Ui(float size = 9f, FontStyle style = FontStyle.Regular)
         => new("Segoe UI", size, style, GraphicsUnit.Point);
 
     public static Font Mono(float size, FontStyle style = FontStyle.Regular)

@@ -69,7 +69,7 @@ internal static class SslCertService
                 return true;
             });
             SslStream disposable = stream;
-            await using var __ = disposable;
+            using var __ = disposable;
 
             string? handshakeError = null;
             try
@@ -322,7 +322,8 @@ internal static class SslCertService
         var names = new List<string>();
         foreach (var extension in certificate.Extensions)
         {
-            if (extension is not X509SubjectAlternativeNameExtension san) continue;
+            if (extension.Oid?.Value != "2.5.29.17") continue;
+            var san = new X509SubjectAlternativeNameExtension(extension.RawData);
             names.AddRange(san.EnumerateDnsNames());
             foreach (var ip in san.EnumerateIPAddresses()) names.Add(ip.ToString());
         }
