@@ -81,7 +81,7 @@ internal static class SupportDump
     }
 
     /// <summary>Nickname followed by the address in brackets. Unnamed rows are just the address.</summary>
-    private static string HostCaption(string host, string name) =>
+    private static string HostCaption(string name, string host) =>
         string.IsNullOrWhiteSpace(name = name?.Trim()) ? host : $"{name} ({host})";
 
     /// <summary>A host plus its latest reading, or just the host when nothing has answered yet.</summary>
