@@ -54,6 +54,16 @@ internal static class SslCertService
             var chainFlags = new List<X509ChainStatusFlags>();
             var chainNotes = new List<string>();
 
+            // The stream can only wrap a connected socket, so the connect comes first. Its failures
+            // get the same socket-error wording as handshake failures.
+            try
+            {
+                await tcp.ConnectAsync(host, port, linked.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+            { return Failed(host, port, "Timed out"); }
+            catch (SocketException error) { return Failed(host, port, SocketMessage(error.SocketErrorCode)); }
+
             // Returning true lets the handshake finish whatever the errors, so the policy and
             // chain are judged in the report instead.
             var stream = new SslStream(tcp.GetStream(), false, (_, certificate, chain, errors) =>
@@ -74,9 +84,6 @@ internal static class SslCertService
             string? handshakeError = null;
             try
             {
-                // Connecting inside the try gives connect failures the same socket-error wording
-                // as handshake failures.
-                await tcp.ConnectAsync(host, port, linked.Token).ConfigureAwait(false);
                 var options = new SslClientAuthenticationOptions
                 {
                     TargetHost = host,
@@ -214,7 +221,7 @@ internal static class SslCertService
             new("From", When(leaf.NotBefore)),
             new("Until", When(leaf.NotAfter)),
             new("Serial", Group(leaf.SerialNumber)),
-            new("SHA-256", Group(leaf.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256))),
+            new("SHA-256", Group(Convert.ToHexString(System.Security.Cryptography.SHA256.Create().ComputeHash(leaf.RawData)))),
             new("Key", keyText),
             new("Signature", signature)
         };
