@@ -22,8 +22,14 @@ internal sealed class LicenseClient
 
     private static string StatePath => Path.Combine(ProductInfo.DataDirectory, "license.json");
 
-    public LicenseClient()
+    public LicenseClient() : this(Site)
     {
+    }
+
+    /// <summary>For tests only: the same client against another server address.</summary>
+    internal LicenseClient(string server)
+    {
+        Server = server;
         State = Load();
         // The trial starts on the first run; a start date in the future does not lengthen it.
         if (State.TrialStarted is not { } started || started > DateTimeOffset.Now)
@@ -43,7 +49,7 @@ internal sealed class LicenseClient
         ProductInfo.SiteUrl;
 #endif
 
-    public string Server => Site;
+    public string Server { get; }
 
     public bool IsLicensed =>
         string.Equals(State.Status, "active", StringComparison.OrdinalIgnoreCase)
