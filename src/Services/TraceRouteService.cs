@@ -15,11 +15,12 @@ internal static class TraceRouteService
     public static async Task RunAsync(string host, IProgress<TraceHop> progress, CancellationToken cancellationToken)
     {
         var target = await ResolveAsync(host.Trim(), cancellationToken).ConfigureAwait(false);
-        using var ping = new Ping();
         var buffer = new byte[32];
         for (var ttl = 1; ttl <= MaxHops; ttl++)
         {
             cancellationToken.ThrowIfCancellationRequested();
+            // One Ping per probe: Mono's clears its busy flag only after the awaited task ends.
+            using var ping = new Ping();
             var clock = Stopwatch.StartNew();
             var reply = await ping.SendPingAsync(target, TimeoutMs, buffer, new PingOptions(ttl, true))
                 .WaitAsync(cancellationToken).ConfigureAwait(false);
