@@ -51,6 +51,8 @@ internal sealed class PopupForm : Form
     private TrayBadge _lastBadge = TrayBadge.Idle;
     private string _lastTip = "";
     private bool _workspace;
+    /// <summary>Set by the first Present; until then the window stays hidden.</summary>
+    private bool _presented;
 
     public event Action? LicenseClicked;
     public event Action<TrayBadge, string>? MonitorBadgeChanged;
@@ -224,6 +226,7 @@ internal sealed class PopupForm : Form
 
     public void Present()
     {
+        _presented = true;
         if (!Visible) Show();
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
         Activate();
@@ -285,6 +288,17 @@ internal sealed class PopupForm : Form
     {
         var tip = $"{ProductInfo.Name} · {text}";
         return tip.Length <= 63 ? tip : tip[..62] + "…";
+    }
+
+    /// <summary>
+    /// Only <see cref="Present"/> shows the window, behind the licence gate. The message loop's own
+    /// show of its main form is undone at once; it is not skipped, because Mono's loop starts its
+    /// timers only once the main form has been shown.
+    /// </summary>
+    protected override void SetVisibleCore(bool value)
+    {
+        base.SetVisibleCore(value);
+        if (value && !_presented) base.SetVisibleCore(false);
     }
 
     protected override void Dispose(bool disposing)
