@@ -50,7 +50,7 @@ internal sealed class PingMonitorService : IDisposable
         lock (_gate) _targets = targets;
     }
 
-    public static async Task<PingSample> PingAsync(string host, int timeoutMs)
+    private static async Task<PingSample> PingAsync(string host, int timeoutMs)
     {
         try
         {

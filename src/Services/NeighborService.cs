@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.RegularExpressions;
 
 namespace TalleTec.Services;
@@ -41,15 +40,6 @@ internal static class NeighborService
     private static string ReadTable()
     {
         const string procTable = "/proc/net/arp";
-        if (File.Exists(procTable)) return File.ReadAllText(procTable);
-        using var arp = Process.Start(new ProcessStartInfo("arp", "-a")
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            CreateNoWindow = true,
-        })!;
-        var output = arp.StandardOutput.ReadToEnd();
-        arp.WaitForExit(5000);
-        return output;
+        return File.Exists(procTable) ? File.ReadAllText(procTable) : NetworkInfoService.RunTool("arp", "-a");
     }
 }
