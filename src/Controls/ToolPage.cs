@@ -150,8 +150,6 @@ internal sealed class ToolPage : Panel
         _ = RunAsync();
     }
 
-    public void Cancel() => _cts?.Cancel();
-
     protected override void Dispose(bool disposing)
     {
         if (disposing) _cts?.Cancel();
