@@ -54,6 +54,27 @@ public class LicenseTests
     }
 
     [Fact]
+    public void A_hand_written_licence_file_does_not_unlock()
+    {
+        var trialOver = DateTimeOffset.Now - TimeSpan.FromDays(8);
+        LicenseClient Written(string key, DateTimeOffset lastChecked)
+        {
+            File.WriteAllText(StatePath, $"{{\"key\":\"{key}\",\"status\":\"active\",\"deviceOk\":true,\"lastCheckOk\":true," +
+                $"\"lastChecked\":\"{lastChecked:O}\",\"trialStarted\":\"{trialOver:O}\"}}");
+            return new LicenseClient();
+        }
+
+        var noKey = Written("", DateTimeOffset.Now.AddHours(-1));
+        var checkedInTheFuture = Written("DT-AAAA-BBBB-CCCC-DDDD", DateTimeOffset.Now.AddYears(70));
+        foreach (var license in new[] { noKey, checkedInTheFuture })
+        {
+            Assert.False(license.IsLicensed);
+            Assert.False(license.IsUsable);
+            Assert.Equal("LOCKED", license.Badge);
+        }
+    }
+
+    [Fact]
     public async Task Activation_messages()
     {
         var license = WithTrialStarted(TimeSpan.FromDays(8));

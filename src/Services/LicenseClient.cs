@@ -52,10 +52,12 @@ internal sealed class LicenseClient
     public string Server { get; }
 
     public bool IsLicensed =>
-        string.Equals(State.Status, "active", StringComparison.OrdinalIgnoreCase)
+        !string.IsNullOrWhiteSpace(State.Key)
+        && string.Equals(State.Status, "active", StringComparison.OrdinalIgnoreCase)
         && State.DeviceOk == true
         && State.LastCheckOk
         && State.LastChecked is { } checkedAt
+        && checkedAt <= DateTimeOffset.Now
         && DateTimeOffset.Now - checkedAt <= ProductInfo.OfflineGrace
         && (State.ValidUntil is not { } until || until > DateTimeOffset.Now);
 
@@ -142,6 +144,8 @@ internal sealed class LicenseClient
         {
             using var content = new StringContent(body, Encoding.UTF8, "application/json");
             using var response = await Http.PostAsync($"{Server.TrimEnd('/')}/api/license/{action}", content).ConfigureAwait(true);
+            // A 5xx answer means the site is down, not that it refused the key.
+            if ((int)response.StatusCode >= 500) throw new HttpRequestException($"The license server answered {(int)response.StatusCode}.");
             text = await response.Content.ReadAsStringAsync().ConfigureAwait(true);
             accepted = response.IsSuccessStatusCode;
         }
