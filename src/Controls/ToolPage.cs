@@ -163,13 +163,15 @@ internal sealed class ToolPage : Panel
         var target = _target.Text.Trim();
         _lines.Items.Clear();
         SetStatus("Running…", Theme.Muted);
+        // A newer run may have started during the await; only the current run shows its result.
+        void Show<T>(T result, Action<T> show) { if (cts == _cts) show(result); }
         try
         {
             switch (_kind)
             {
-                case ToolKind.Dns: ShowDns(await DnsLookupService.LookupAsync(target, _lan(), cts.Token)); break;
-                case ToolKind.Ports: ShowPorts(await PortCheckService.CheckAsync(target, cts.Token)); break;
-                case ToolKind.Ssl: ShowSsl(await SslCertService.CheckAsync(target, cts.Token)); break;
+                case ToolKind.Dns: Show(await DnsLookupService.LookupAsync(target, _lan(), cts.Token), ShowDns); break;
+                case ToolKind.Ports: Show(await PortCheckService.CheckAsync(target, cts.Token), ShowPorts); break;
+                case ToolKind.Ssl: Show(await SslCertService.CheckAsync(target, cts.Token), ShowSsl); break;
                 default: await RunSnmpAsync(target, cts.Token); break;
             }
         }
