@@ -23,7 +23,6 @@ internal sealed class UpdateClient(Func<string?> server)
     public async Task<UpdateCheckResult> CheckAsync()
     {
         var site = server()?.TrimEnd('/');
-        if (string.IsNullOrWhiteSpace(site)) return new UpdateCheckResult(false, null, "No update site is set.");
         string text;
         try
         {
