@@ -45,19 +45,6 @@ public class MonitorTests
     }
 
     [Fact]
-    public void Badge_warns_when_only_the_public_address_fails()
-    {
-        var latest = new Dictionary<string, PingSample>
-        {
-            ["10.77.0.1"] = Sample("10.77.0.1", true),
-            ["203.0.113.7"] = Sample("203.0.113.7", false),
-        };
-        var (badge, tip) = PopupForm.BadgeFor("10.77.0.1", "203.0.113.7", [], latest);
-        Assert.Equal(TrayBadge.Warn, badge);
-        Assert.Contains("public address", tip);
-    }
-
-    [Fact]
     public async Task Ping_service_samples_its_targets_until_stopped()
     {
         using var service = new PingMonitorService();

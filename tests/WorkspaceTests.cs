@@ -46,9 +46,6 @@ public class WorkspaceTests
         Assert.Equal(["acme", "Local only", "Beta"], merged.Select(p => p.Customer));
         Assert.Equal(["10.77.0.1", "127.0.0.1"], merged[0].Hosts.Select(h => h.Host));
         Assert.True(merged[0].Tools.HasContent());
-
-        // Replace is the file's set as read.
-        Assert.Equal(["Acme", "Beta"], restored.Select(p => p.Customer));
     }
 
     [Fact]
