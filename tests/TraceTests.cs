@@ -1,3 +1,5 @@
+using System.Windows.Forms;
+using TalleTec.Controls;
 using TalleTec.Services;
 
 namespace TalleTec.Tests;
@@ -32,6 +34,24 @@ public class TraceTests
         using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(1500));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
             TraceRouteService.RunAsync("10.77.0.99", new Collect([]), cts.Token));
+    }
+
+    [Fact]
+    public void A_replaced_trace_leaves_the_new_one_running()
+    {
+        using var page = new TracePage();
+        Ui.Run(async () =>
+        {
+            var old = page.StartAsync("10.77.0.99");
+            var current = page.StartAsync("10.77.0.98");
+            await old;
+
+            Assert.True(Ui.Field<Button>(page, "_stop").Enabled);
+            Assert.DoesNotContain("Stopped", Ui.Field<Label>(page, "_status").Text);
+            page.Cancel();
+            await current;
+            Assert.StartsWith("Stopped", Ui.Field<Label>(page, "_status").Text);
+        });
     }
 
     private sealed class Collect(List<TraceHop> hops) : IProgress<TraceHop>

@@ -180,11 +180,14 @@ internal sealed class TracePage : Panel
 
         _cts = new CancellationTokenSource();
         CancellationToken token = _cts.Token;
+        // A later StartAsync replaces _cts; this run's endings then leave the page to that run.
+        var cts = _cts;
         int hops = 0;
         var progress = new Progress<TraceHop>(hop =>
         {
-            // Reports can still arrive after the page is disposed, and those are dropped.
-            if (IsDisposed)
+            // Reports can still arrive after the page is disposed or this run is cancelled (Stop, or a
+            // newer StartAsync), and those are dropped.
+            if (IsDisposed || token.IsCancellationRequested)
             {
                 return;
             }
@@ -224,14 +227,14 @@ internal sealed class TracePage : Panel
         }
         catch (OperationCanceledException)
         {
-            if (!IsDisposed)
+            if (!IsDisposed && cts == _cts)
             {
                 _status.Text = hops != 0 ? $"Stopped · {hops} hop{Plural(hops)}" : "Stopped";
             }
         }
         catch (Exception ex)
         {
-            if (!IsDisposed)
+            if (!IsDisposed && cts == _cts)
             {
                 _status.Text = "Failed";
                 _empty.Text = ex.InnerException?.Message ?? ex.Message;
@@ -242,9 +245,9 @@ internal sealed class TracePage : Panel
         }
         finally
         {
-            // Every ending other than normal completion, including cancel and failure, leaves Stop
-            // disabled and greyed. Only a completed run shows "Done".
-            if (!IsDisposed && _stop.Text != "Done")
+            // Every ending of the current run other than normal completion, including cancel and
+            // failure, leaves Stop disabled and greyed. Only a completed run shows "Done".
+            if (!IsDisposed && cts == _cts && _stop.Text != "Done")
             {
                 _stop.Enabled = false;
                 _stop.Text = "Stop";
