@@ -1,3 +1,5 @@
+using System.Windows.Forms;
+using TalleTec.Controls;
 using TalleTec.Services;
 
 namespace TalleTec.Tests;
@@ -62,5 +64,19 @@ public class WorkspaceTests
         Assert.Same(saved.Scan, CustomerTools.Merge(new CustomerTools(), saved).Scan);
         var own = new CustomerTools { Scan = new SavedScan { Cidr = "192.168.1.0/24" } };
         Assert.Same(own.Scan, CustomerTools.Merge(own, saved).Scan);
+    }
+
+    [Fact]
+    public void Rebinding_the_workspace_list_disposes_the_old_rows()
+    {
+        using var page = new ProfilesPage();
+        page.Bind([Acme()]);
+        var list = Ui.Field<FlowLayoutPanel>(page, "_customers");
+        var old = list.Controls.Cast<Control>().ToList();
+
+        page.Bind([Acme(), new WatchProfile { Customer = "Beta" }]);
+
+        Assert.All(old, row => Assert.True(row.IsDisposed));
+        Assert.Equal(2, list.Controls.Count);
     }
 }

@@ -132,6 +132,10 @@ internal sealed class ProfilesPage : Panel
 		// Layout is suspended while every row is replaced, so the list is not re-laid out once per
 		// added row.
 		_customers.SuspendLayout();
+		// Controls.Clear does not dispose the old rows, so they are disposed first (from a copy,
+		// since disposing a row removes it from Controls); each row disposes its tooltip with it.
+		foreach (var old in _customers.Controls.Cast<Control>().ToArray())
+			old.Dispose();
 		_customers.Controls.Clear();
 		// Rows are always ordered by customer name, ignoring case, whatever order the caller
 		// passes.
@@ -245,7 +249,9 @@ internal sealed class ProfilesPage : Panel
 			share.FlatAppearance.BorderColor = Theme.Border;
 			share.FlatAppearance.MouseOverBackColor = Theme.SurfaceHover;
 			share.Click += (_, _) => ShareRequested?.Invoke(profile.Id);
-			new ToolTip().SetToolTip(share, "Send this workspace so it can be restored elsewhere");
+			var tip = new ToolTip();
+			tip.SetToolTip(share, "Send this workspace so it can be restored elsewhere");
+			Disposed += (_, _) => tip.Dispose();
 
 			// Share is added first so it sits in front of the labels in the z-order.
 			Controls.Add(share);
