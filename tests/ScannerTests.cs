@@ -1,5 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
+using TalleTec.Controls;
 using TalleTec.Services;
 
 namespace TalleTec.Tests;
@@ -122,6 +125,24 @@ public class ScannerTests
             Assert.Equal("F4:BD:9E:77:00:01", Assert.Single(entries).Value);
             Assert.Equal("10.77.0.1", entries.Keys.Single());
         }
+    }
+
+    [Fact]
+    public void A_second_copy_click_still_puts_the_address_back()
+    {
+        using var row = new ScanHitRow(new ScanHit("10.77.0.1", 1, false, true, null, null), false);
+        var ip = Ui.Field<SingleLineLabel>(row, "_ip");
+        var click = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Ui.Run(async () =>
+        {
+            click.Invoke(ip, [EventArgs.Empty]);
+            click.Invoke(ip, [EventArgs.Empty]);
+            Assert.Equal("Copied", ip.Text);
+            await Task.Delay(1500);
+        });
+
+        Assert.Equal("10.77.0.1", ip.Text);
+        Assert.Equal(Theme.Text, ip.ForeColor);
     }
 
     private sealed class SyncProgress(Action<ScanUpdate> report) : IProgress<ScanUpdate>

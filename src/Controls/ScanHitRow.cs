@@ -42,6 +42,8 @@ internal sealed class ScanHitRow : Panel
     private readonly Button _ssl;
     private readonly Button _snmp;
     private readonly Button _wake;
+    // One tooltip for every cell and button: setting a control's tip again replaces its text.
+    private readonly ToolTip _tip = new();
     private readonly bool _self;
     private readonly bool _gateway;
     private readonly long _roundtripMs;
@@ -87,7 +89,7 @@ internal sealed class ScanHitRow : Panel
         _ip = Cell(hit.Ip, Theme.Mono(8.5f), Theme.Text, ContentAlignment.MiddleLeft);
         _ip.Cursor = Cursors.Hand;
         _ip.Click += (_, _) => Copy(_ip, Ip);
-        new ToolTip().SetToolTip(_ip, "Click to copy IP");
+        _tip.SetToolTip(_ip, "Click to copy IP");
 
         _hostname = Cell("", Theme.Ui(8f), Theme.Text, ContentAlignment.MiddleLeft);
         _hostname.Cursor = Cursors.Hand;
@@ -211,7 +213,7 @@ internal sealed class ScanHitRow : Panel
         _watch.ForeColor = watching ? Theme.Accent : Theme.Background;
         _watch.BackColor = watching ? Color.Transparent : Theme.Accent;
         _watch.Enabled = !watching;
-        new ToolTip().SetToolTip(_watch, watching ? "Already on Watch" : "Add to Watch");
+        _tip.SetToolTip(_watch, watching ? "Already on Watch" : "Add to Watch");
     }
 
     // Blank answers and the bare IP echoed back are ignored, so an empty second lookup never
@@ -273,6 +275,12 @@ internal sealed class ScanHitRow : Panel
             macLoose.Contains(queryLoose, StringComparison.OrdinalIgnoreCase);
     }
 
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) _tip.Dispose();
+        base.Dispose(disposing);
+    }
+
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
@@ -314,7 +322,7 @@ internal sealed class ScanHitRow : Panel
         var present = !string.IsNullOrWhiteSpace(_hostnameValue);
         _hostname.Text = present ? _hostnameValue! : "—";
         _hostname.ForeColor = present ? Theme.Text : Theme.Muted;
-        new ToolTip().SetToolTip(_hostname, present ? "Click to copy name" : "");
+        _tip.SetToolTip(_hostname, present ? "Click to copy name" : "");
     }
 
     private void ApplyMacDisplay()
@@ -325,12 +333,12 @@ internal sealed class ScanHitRow : Panel
         var present = !string.IsNullOrEmpty(_macValue);
         _mac.Text = present ? _macValue! : "—";
         _mac.ForeColor = present ? Theme.Text : Theme.Muted;
-        new ToolTip().SetToolTip(_mac, present ? "Click to copy MAC" : "");
+        _tip.SetToolTip(_mac, present ? "Click to copy MAC" : "");
 
         var hasVendor = !string.IsNullOrEmpty(_vendor);
         _oui.Text = hasVendor ? _vendor! : "—";
         _oui.ForeColor = hasVendor ? Theme.Text : Theme.Muted;
-        new ToolTip().SetToolTip(_oui, hasVendor ? "Click to copy vendor" : "");
+        _tip.SetToolTip(_oui, hasVendor ? "Click to copy vendor" : "");
     }
 
     private void ApplyWakeButton()
@@ -347,17 +355,18 @@ internal sealed class ScanHitRow : Panel
         bool ready = WakeOnLanService.TryParseMac(_macValue, out _);
         _wake.Enabled = ready;
         _wake.ForeColor = ready ? Theme.Muted : Theme.Border;
-        new ToolTip().SetToolTip(_wake, ready ? "Wake on LAN · send a magic packet" : "Wake on LAN · MAC not known yet");
+        _tip.SetToolTip(_wake, ready ? "Wake on LAN · send a magic packet" : "Wake on LAN · MAC not known yet");
     }
 
     /// <summary>
     /// The text and colour are restored after 900 ms. The timer stops and disposes itself on its
-    /// first tick, so each flash is one-shot.
+    /// first tick, so each flash is one-shot. While a flash shows, Tag keeps the text and colour
+    /// from before it, so a second flash restores those and not the first flash's.
     /// </summary>
     private void Flash(Button button, string text, Color color)
     {
-        var previous = button.Text;
-        var previousColor = button.ForeColor;
+        var (previous, previousColor) = button.Tag as (string, Color)? ?? (button.Text, button.ForeColor);
+        button.Tag = (previous, previousColor);
         button.Text = text;
         button.ForeColor = color;
         var timer = new Timer { Interval = 900 };
@@ -370,6 +379,7 @@ internal sealed class ScanHitRow : Panel
             {
                 button.Text = previous;
                 button.ForeColor = previousColor;
+                button.Tag = null;
             }
         };
         timer.Start();
@@ -392,8 +402,10 @@ internal sealed class ScanHitRow : Panel
                 timer.Stop();
                 timer.Dispose();
                 // This checks the row rather than the label, since the label is disposed with the
-                // row.
-                if (!IsDisposed)
+                // row. Only a cell still showing "Copied" is put back: a second click's timer, whose
+                // previous text is "Copied", finds the value back already, and a value set meanwhile
+                // stays.
+                if (!IsDisposed && label.Text == "Copied")
                 {
                     label.Text = previous;
                     label.ForeColor = color;
