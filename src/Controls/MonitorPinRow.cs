@@ -165,8 +165,9 @@ internal sealed class MonitorPinRow : Panel
             {
                 timer.Stop();
                 timer.Dispose();
-                // The row may be disposed before the 900 ms tick, so the restore is skipped then.
-                if (!IsDisposed) { _value.Text = previous; _value.ForeColor = previousColor; }
+                // The row may be disposed before the 900 ms tick, so the restore is skipped then; so it
+                // is when Bind has shown a new value meanwhile.
+                if (!IsDisposed && _value.Text == "Copied") { _value.Text = previous; _value.ForeColor = previousColor; }
             };
             timer.Start();
         }
