@@ -107,7 +107,7 @@ internal static class ScanHitLayout
 			if (macLeft + macW > pingLabelL - 4)
 			{
 				// The MAC column shrinks to no less than 72 px and the name to no less than 40.
-				macW = Math.Max(72, pingLabelL - Pad - nameLeft - Pad);
+				macW = Math.Max(72, pingLabelL - Pad - nameLeft - 40 - Pad);
 				nameW = Math.Max(40, available - Pad - macW);
 				macLeft = nameLeft + nameW + Pad;
 			}
