@@ -614,7 +614,11 @@ internal sealed class ScanPage : Panel
                     }
                     else
                     {
+                        // ApplyFilter writes a plain count now that _running is false, so the Done
+                        // or Stopped summary set above is put back.
+                        string summary = _status.Text;
                         ApplyFilter();
+                        _status.Text = summary;
                     }
                     NotifySession();
                 }
