@@ -39,6 +39,17 @@ public class SnmpTests
             (decoded.Bindings[3].Oid, decoded.Bindings[3].Value.Type, decoded.Bindings[3].Value.Value));
     }
 
+    [Fact]
+    public void Walked_table_columns_carry_their_mib_names()
+    {
+        Assert.Equal("dot3StatsFrameTooLongs.2", SnmpOidNames.Format("1.3.6.1.2.1.10.7.2.1.13.2"));
+        Assert.Equal("dot3StatsDuplexStatus.2", SnmpOidNames.Format("1.3.6.1.2.1.10.7.2.1.19.2"));
+        Assert.Equal("dot1dStpBridgeHelloTime.0", SnmpOidNames.Format("1.3.6.1.2.1.17.2.13.0"));
+        Assert.Equal("dot1dStpBridgeForwardDelay.0", SnmpOidNames.Format("1.3.6.1.2.1.17.2.14.0"));
+        Assert.Equal("prtMarkerSuppliesLevel.1.1", SnmpOidNames.Format("1.3.6.1.2.1.43.11.1.1.9.1.1"));
+        Assert.Equal("prtMarkerSuppliesDescription.1.1", SnmpOidNames.Format("1.3.6.1.2.1.43.11.1.1.6.1.1"));
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

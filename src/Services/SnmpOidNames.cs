@@ -161,8 +161,8 @@ internal static class SnmpOidNames
         Add(map, "1.3.6.1.2.1.10.7.2.1", "dot3StatsEntry");
         Table(map, "1.3.6.1.2.1.10.7.2.1",
             (1, "dot3StatsIndex"), (2, "dot3StatsAlignmentErrors"), (3, "dot3StatsFCSErrors"),
-            (5, "dot3StatsInternalMacTransmitErrors"), (10, "dot3StatsFrameTooLongs"),
-            (13, "dot3StatsDuplexStatus"));
+            (10, "dot3StatsInternalMacTransmitErrors"), (13, "dot3StatsFrameTooLongs"),
+            (19, "dot3StatsDuplexStatus"));
         Add(map, "1.3.6.1.2.1.11", "snmp");
         Table(map, "1.3.6.1.2.1.11",
             (1, "snmpInPkts"), (2, "snmpOutPkts"), (3, "snmpInBadVersions"),
@@ -183,7 +183,7 @@ internal static class SnmpOidNames
             (1, "dot1dStpProtocolSpecification"), (2, "dot1dStpPriority"),
             (3, "dot1dStpTimeSinceTopologyChange"), (4, "dot1dStpTopChanges"),
             (5, "dot1dStpDesignatedRoot"), (6, "dot1dStpRootCost"), (7, "dot1dStpRootPort"),
-            (18, "dot1dStpBridgeHelloTime"), (19, "dot1dStpBridgeForwardDelay"));
+            (13, "dot1dStpBridgeHelloTime"), (14, "dot1dStpBridgeForwardDelay"));
         Add(map, "1.3.6.1.2.1.17.4.3.1", "dot1dTpFdbEntry");
         // The MAC address travels as six decimal sub-identifiers after the column. For example,
         // "1.3.6.1.2.1.17.4.3.1.2.0.17.34.51.68.85" reads "dot1dTpFdbPort.0.17.34.51.68.85".
@@ -265,9 +265,9 @@ internal static class SnmpOidNames
         Add(map, "1.3.6.1.2.1.43.8.2.1", "prtInputEntry");
         Add(map, "1.3.6.1.2.1.43.11.1.1", "prtMarkerSuppliesEntry");
         Table(map, "1.3.6.1.2.1.43.11.1.1",
-            (1, "prtMarkerSuppliesIndex"), (4, "prtMarkerSuppliesDescription"),
-            (5, "prtMarkerSuppliesSupplyUnit"), (6, "prtMarkerSuppliesMaxCapacity"),
-            (7, "prtMarkerSuppliesLevel"), (8, "prtMarkerSuppliesColorantIndex"));
+            (1, "prtMarkerSuppliesIndex"), (3, "prtMarkerSuppliesColorantIndex"),
+            (6, "prtMarkerSuppliesDescription"), (7, "prtMarkerSuppliesSupplyUnit"),
+            (8, "prtMarkerSuppliesMaxCapacity"), (9, "prtMarkerSuppliesLevel"));
         Add(map, "1.3.6.1.2.1.43.18.1.1", "prtAlertEntry");
 
         // ---- ENTITY-MIB (chassis/module inventory, incl. serial numbers) --------------
