@@ -7,7 +7,8 @@
 #   afterwards and exits with CMD's exit code. -x also starts Xvfb :77 (DISPLAY=:77).
 #
 #   netbench-lab  10.77.0.10/24 on eth0, default via 10.77.0.1, DNS 127.0.0.1 (dnsmasq),
-#                 TLS on 127.0.0.1:8443 (valid) and :8444 (expired), site.py on :3000
+#                 TLS on 127.0.0.1:8443 (valid), :8444 (expired) and :8445 (demands a client
+#                 certificate), site.py on :3000
 #   netbench-gw   10.77.0.1/24 on eth0 (MAC f4:bd:9e:77:00:01), snmpd on udp 161,
 #                 Wake-on-LAN listener on udp 9 writing to $LAB_WOL_LOG
 set -u
@@ -115,6 +116,7 @@ export LAB_DIR
 export LAB_VERSION_FILE=$LAB_DIR/version.json
 export LAB_TLS_PORT=8443
 export LAB_TLS_EXPIRED_PORT=8444
+export LAB_TLS_CLIENT_AUTH_PORT=8445
 export LAB_WOL_LOG=$LAB_DIR/wol.log
 
 # start NAME NS CMD...: starts CMD in namespace NS in the background, output to $LAB_DIR/NAME.log
@@ -163,6 +165,8 @@ start tls $LAB openssl s_server -www -accept 127.0.0.1:$LAB_TLS_PORT \
     -cert "$LAB_DIR/tls.crt" -key "$LAB_DIR/tls.key"
 start tls-expired $LAB openssl s_server -www -accept 127.0.0.1:$LAB_TLS_EXPIRED_PORT \
     -cert "$LAB_DIR/expired.crt" -key "$LAB_DIR/expired.key"
+start tls-client-auth $LAB openssl s_server -www -Verify 1 -accept 127.0.0.1:$LAB_TLS_CLIENT_AUTH_PORT \
+    -cert "$LAB_DIR/tls.crt" -key "$LAB_DIR/tls.key"
 start site $LAB python3 "$HERE/site.py" --port 3000 --version-file "$LAB_VERSION_FILE"
 if [ $XVFB = 1 ]; then
     # Xvfb writes the display number to fd 3 once it accepts connections.
@@ -175,6 +179,7 @@ ready wol-listener listening $GW udp 0.0.0.0:9
 ready dnsmasq listening $LAB udp 127.0.0.1:53
 ready tls listening $LAB tcp 127.0.0.1:$LAB_TLS_PORT
 ready tls-expired listening $LAB tcp 127.0.0.1:$LAB_TLS_EXPIRED_PORT
+ready tls-client-auth listening $LAB tcp 127.0.0.1:$LAB_TLS_CLIENT_AUTH_PORT
 ready site listening $LAB tcp 127.0.0.1:3000
 [ $XVFB = 1 ] && ready xvfb test -s "$LAB_DIR/xvfb.ready"
 

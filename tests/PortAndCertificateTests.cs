@@ -58,6 +58,17 @@ public class PortAndCertificateTests
     }
 
     [Fact]
+    public async Task A_handshake_refused_after_the_certificate_still_reports_it()
+    {
+        var report = await SslCertService.CheckAsync($"127.0.0.1:{LabPort("LAB_TLS_CLIENT_AUTH_PORT", 8445)}", CancellationToken.None);
+
+        Assert.Equal(CertLevel.Fail, report.Level);
+        Assert.Equal("TLS", report.Checks[0].Kind);
+        Assert.Contains(report.Fields, f => f.Label == "Subject" && f.Value == "tls.netbench.test");
+        Assert.Null(report.Protocol);
+    }
+
+    [Fact]
     public async Task A_closed_port_is_refused()
     {
         var report = await SslCertService.CheckAsync("127.0.0.1:9", CancellationToken.None);

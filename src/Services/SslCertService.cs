@@ -63,6 +63,8 @@ internal static class SslCertService
             catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
             { return Failed(host, port, "Timed out"); }
             catch (SocketException error) { return Failed(host, port, SocketMessage(error.SocketErrorCode)); }
+            // Read now: a failed handshake may close the socket (Mono's does) before the report.
+            var address = RemoteAddress(tcp);
 
             // Returning true lets the handshake finish whatever the errors, so the policy and
             // chain are judged in the report instead.
@@ -114,8 +116,10 @@ internal static class SslCertService
             if (leaf is null)
                 return Failed(host, port, handshakeError ?? "No certificate presented");
 
-            return Build(host, port, RemoteAddress(tcp), leaf, policy, chainNames, chainFlags, chainNotes,
-                FormatProtocol(stream.SslProtocol), FormatCipher(stream.NegotiatedCipherSuite), handshakeError);
+            // Protocol and cipher can only be read once the handshake has finished.
+            return Build(host, port, address, leaf, policy, chainNames, chainFlags, chainNotes,
+                stream.IsAuthenticated ? FormatProtocol(stream.SslProtocol) : null,
+                stream.IsAuthenticated ? FormatCipher(stream.NegotiatedCipherSuite) : null, handshakeError);
         }
     }
 
