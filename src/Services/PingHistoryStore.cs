@@ -20,10 +20,11 @@ internal sealed class PingHistoryStore
 
     public void Record(PingSample sample)
     {
-        // Samples arriving while disabled are dropped, not queued.
-        if (!Enabled) return;
         lock (_byHost)
         {
+            // Samples arriving while disabled are dropped, not queued. The check is inside the lock,
+            // so a disable's Clear cannot run between it and the add.
+            if (!Enabled) return;
             if (!_byHost.TryGetValue(sample.Host, out var list))
                 _byHost[sample.Host] = list = new List<PingSample>();
             list.Add(sample);
