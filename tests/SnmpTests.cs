@@ -48,6 +48,7 @@ public class SnmpTests
         Assert.Equal("dot1dStpBridgeForwardDelay.0", SnmpOidNames.Format("1.3.6.1.2.1.17.2.14.0"));
         Assert.Equal("prtMarkerSuppliesLevel.1.1", SnmpOidNames.Format("1.3.6.1.2.1.43.11.1.1.9.1.1"));
         Assert.Equal("prtMarkerSuppliesDescription.1.1", SnmpOidNames.Format("1.3.6.1.2.1.43.11.1.1.6.1.1"));
+        Assert.Equal("lldpStatsRemTablesLastChangeTime.0", SnmpOidNames.Format("1.0.8802.1.1.2.1.2.1.0"));
     }
 
     [Theory]

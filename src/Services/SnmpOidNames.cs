@@ -295,8 +295,8 @@ internal static class SnmpOidNames
         // These LLDP scalar groups get column names but no group name of their own. A bare
         // "1.0.8802.1.1.2.1.1" therefore resolves through the lldp root to "lldp.1.1".
         Table(map, "1.0.8802.1.1.2.1.1",
-            (1, "lldpMessageTxInterval"), (2, "lldpMessageTxHoldMultiplier"),
-            (7, "lldpStatsRemTablesLastChangeTime"));
+            (1, "lldpMessageTxInterval"), (2, "lldpMessageTxHoldMultiplier"));
+        Table(map, "1.0.8802.1.1.2.1.2", (1, "lldpStatsRemTablesLastChangeTime"));
         Table(map, "1.0.8802.1.1.2.1.3",
             (1, "lldpLocChassisIdSubtype"), (2, "lldpLocChassisId"),
             (3, "lldpLocSysName"), (4, "lldpLocSysDesc"));
