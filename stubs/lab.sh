@@ -169,10 +169,30 @@ start tls-client-auth $LAB openssl s_server -www -Verify 1 -accept 127.0.0.1:$LA
     -cert "$LAB_DIR/tls.crt" -key "$LAB_DIR/tls.key"
 start site $LAB python3 "$HERE/site.py" --port 3000 --version-file "$LAB_VERSION_FILE"
 if [ $XVFB = 1 ]; then
-    # Xvfb writes the display number to fd 3 once it accepts connections.
-    start xvfb $LAB Xvfb :77 -screen 0 1280x800x24 -nolisten tcp -displayfd 3 3>"$LAB_DIR/xvfb.ready"
+    # -noreset: the readiness check below is a client, and its leaving must not reset the server.
+    start xvfb $LAB Xvfb :77 -screen 0 1280x800x24 -nolisten tcp -noreset
     export DISPLAY=:77
 fi
+
+# x_accepts: display :77 answers an X11 connection setup with Success, through the abstract
+# socket or the socket file, as a client tries them; what it answered otherwise goes to the log.
+x_accepts() {
+    ip netns exec $LAB python3 -c '
+import socket, sys
+for path in ("\0/tmp/.X11-unix/X77", "/tmp/.X11-unix/X77"):
+    try:
+        s = socket.socket(socket.AF_UNIX)
+        s.settimeout(2)
+        s.connect(path)
+        s.sendall(b"l\0\x0b\0\0\0\0\0\0\0\0\0")
+        reply = s.recv(256)
+    except OSError as e:
+        reply = repr(e)
+    if reply[:1] == b"\1":
+        sys.exit(0)
+    print(repr(path), reply, file=sys.stderr)
+sys.exit(1)' 2>>"$LAB_DIR/xvfb.log"
+}
 
 ready snmpd listening $GW udp 10.77.0.1:161
 ready wol-listener listening $GW udp 0.0.0.0:9
@@ -181,7 +201,7 @@ ready tls listening $LAB tcp 127.0.0.1:$LAB_TLS_PORT
 ready tls-expired listening $LAB tcp 127.0.0.1:$LAB_TLS_EXPIRED_PORT
 ready tls-client-auth listening $LAB tcp 127.0.0.1:$LAB_TLS_CLIENT_AUTH_PORT
 ready site listening $LAB tcp 127.0.0.1:3000
-[ $XVFB = 1 ] && ready xvfb test -s "$LAB_DIR/xvfb.ready"
+[ $XVFB = 1 ] && ready xvfb x_accepts
 
 # ---- CMD ----
 # Run in the background and wait, so that INT/TERM are handled at once.
