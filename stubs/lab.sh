@@ -169,8 +169,9 @@ start tls-client-auth $LAB openssl s_server -www -Verify 1 -accept 127.0.0.1:$LA
     -cert "$LAB_DIR/tls.crt" -key "$LAB_DIR/tls.key"
 start site $LAB python3 "$HERE/site.py" --port 3000 --version-file "$LAB_VERSION_FILE"
 if [ $XVFB = 1 ]; then
-    # -noreset: the readiness check below is a client, and its leaving must not reset the server.
-    start xvfb $LAB Xvfb :77 -screen 0 1280x800x24 -nolisten tcp -noreset
+    # -nolock: a lock left by a killed run must not stop it; -noreset: the readiness check below
+    # is a client, and its leaving must not reset the server.
+    start xvfb $LAB Xvfb :77 -screen 0 1280x800x24 -nolisten tcp -nolock -noreset
     export DISPLAY=:77
 fi
 
