@@ -68,7 +68,7 @@ internal static class SslCertService
 
             // Returning true lets the handshake finish whatever the errors, so the policy and
             // chain are judged in the report instead.
-            var stream = new SslStream(tcp.GetStream(), false, (_, certificate, chain, errors) =>
+            using var stream = new SslStream(tcp.GetStream(), false, (_, certificate, chain, errors) =>
             {
                 policy = errors;
                 // If the callback runs more than once, the previous copy is disposed and replaced,
@@ -80,8 +80,6 @@ internal static class SslCertService
                 ReadChain(chain, chainNames, chainFlags, chainNotes);
                 return true;
             });
-            SslStream disposable = stream;
-            using var __ = disposable;
 
             string? handshakeError = null;
             try
@@ -382,7 +380,7 @@ internal static class SslCertService
 
     private static string? FormatCipher(TlsCipherSuite suite)
     {
-        if ((ushort)suite == 0) return null;
+        if (suite == 0) return null;
         var text = suite.ToString().Replace('_', ' ');
         // E.g. TLS_AES_128_GCM_SHA256 becomes "AES 128 GCM SHA256".
         return text.StartsWith("TLS ", StringComparison.Ordinal) ? text[4..] : text;
