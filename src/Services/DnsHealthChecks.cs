@@ -72,11 +72,11 @@ internal static class DnsHealthChecks
         // available later.
         if (HasMx(query, records)) return query;
         // A subdomain like mail.photoshop.com inherits its parent's MX, SPF and DMARC
-        const int TypeMx = 15, TypeSpf = 16;
+        const int TypeMx = 15, TypeTxt = 16;
         var parent = ParentDomain(query);
         if (parent is null) return query;
         DnsLookupService.Collect(parent, TypeMx, records, seen);
-        DnsLookupService.Collect(parent, TypeSpf, records, seen);
+        DnsLookupService.Collect(parent, TypeTxt, records, seen);
         // If the parent has no MX either, the query itself is kept, though the parent's records
         // stay collected.
         return HasMx(parent, records) ? parent : query;
@@ -117,7 +117,7 @@ internal static class DnsHealthChecks
 
     private static void CheckSpf(string domain, List<DnsRecordItem> records, HashSet<string> seen, List<DnsCheckItem> checks)
     {
-        DnsLookupService.Collect(domain, 16, records, seen);
+        DnsLookupService.Collect(domain, DnsLookupService.TypeTxt, records, seen);
         var spfRecords = SpfTexts(domain, records);
         if (spfRecords.Count == 0)
         {
@@ -178,7 +178,7 @@ internal static class DnsHealthChecks
         var missing = new List<string>();
         foreach (var host in mx)
         {
-            DnsLookupService.Collect(host, 1, records, seen);
+            DnsLookupService.Collect(host, DnsLookupService.TypeA, records, seen);
             var ips = records.Where(r => r.Type == "A" && string.Equals(r.Name, host, StringComparison.OrdinalIgnoreCase))
                 .Select(r => r.Value).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             // An MX host with no A record is skipped here. CheckMx already reports hosts that do
@@ -220,7 +220,7 @@ internal static class DnsHealthChecks
             if (t.Equals("mx", StringComparison.OrdinalIgnoreCase) || t.StartsWith("mx:", StringComparison.OrdinalIgnoreCase) || t.StartsWith("mx/", StringComparison.OrdinalIgnoreCase))
             {
                 var target = Target(t, "mx", domain);
-                DnsLookupService.Collect(target, 15, scratch, scratchSeen);
+                DnsLookupService.Collect(target, DnsLookupService.TypeMx, scratch, scratchSeen);
                 lookups++;
                 // The answer for target lands in scratch, so both lists are searched.
                 foreach (var host in MxHosts(target, records.Concat(scratch)))
@@ -240,7 +240,7 @@ internal static class DnsHealthChecks
             {
                 var included = t[8..].Trim().TrimEnd('.');
                 if (included.Length == 0) continue;
-                DnsLookupService.Collect(included, 16, scratch, scratchSeen);
+                DnsLookupService.Collect(included, DnsLookupService.TypeTxt, scratch, scratchSeen);
                 lookups++;
                 var texts = SpfTexts(included, scratch);
                 // Only the first SPF text of the included domain is walked.
@@ -250,7 +250,7 @@ internal static class DnsHealthChecks
             {
                 var redirect = t[9..].Trim().TrimEnd('.');
                 if (redirect.Length == 0) continue;
-                DnsLookupService.Collect(redirect, 16, scratch, scratchSeen);
+                DnsLookupService.Collect(redirect, DnsLookupService.TypeTxt, scratch, scratchSeen);
                 lookups++;
                 var texts = SpfTexts(redirect, scratch);
                 if (texts.Count > 0) WalkSpf(redirect, texts[0], depth + 1, ref lookups, records, scratch, scratchSeen, authorized);
@@ -263,7 +263,7 @@ internal static class DnsHealthChecks
         // The budget counts only queries actually sent. Addresses already known cost nothing.
         if (!HasAddress(host, records.Concat(scratch)))
         {
-            DnsLookupService.Collect(host, 1, scratch, scratchSeen);
+            DnsLookupService.Collect(host, DnsLookupService.TypeA, scratch, scratchSeen);
             lookups++;
         }
         foreach (var record in records.Concat(scratch).Where(r => r.Type == "A" && string.Equals(r.Name, host, StringComparison.OrdinalIgnoreCase)))
@@ -395,11 +395,11 @@ internal static class DnsHealthChecks
             return;
         }
 
-        var checked_ = string.Join(", ", Blacklists.Select(b => b.Name));
+        var checkedLists = string.Join(", ", Blacklists.Select(b => b.Name));
         checks.Add(new DnsCheckItem(
             "RBL",
             ipv4.Count == 1 ? $"{ipv4[0]} not listed" : $"{ipv4.Count} IPv4 addresses not listed",
-            checked_ + (blocked.Count > 0 ? " · some lists blocked this resolver" : ""),
+            checkedLists + (blocked.Count > 0 ? " · some lists blocked this resolver" : ""),
             DnsCheckLevel.Ok));
     }
 
