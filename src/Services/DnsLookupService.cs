@@ -108,7 +108,7 @@ internal static class DnsLookupService
         // name stops the loop, since every later type would fail the same way.
         foreach (var t in types)
         {
-            var rc = Query(query, t, records, seen, out var err);
+            var rc = Query(query, t, records, seen, out _);
             if (rc == DnsRcodeNameError)
             {
                 nameError = "Name does not exist.";
@@ -131,10 +131,10 @@ internal static class DnsLookupService
             .ToList();
         // Reverse lookups go into the same list and seen set, so a PTR already present is not
         // added twice.
-        foreach (var id in forward)
+        foreach (var value in forward)
         {
-            if (!IPAddress.TryParse(id, out var got)) continue;
-            Query(ToPtrName(got), TypePtr, records, seen, out _);
+            if (!IPAddress.TryParse(value, out var address)) continue;
+            Query(ToPtrName(address), TypePtr, records, seen, out _);
         }
 
         // Orders by TypeOrder, then by value ignoring case.
