@@ -19,7 +19,7 @@ internal sealed class ScanHitHeader : Panel
     {
         // The header is shorter than a row, but uses the same Measure, so the columns line up
         // horizontally.
-        Height = 22;
+        Height = ScanHitLayout.HeaderHeight;
         Margin = new Padding(0, 0, 0, 2);
         BackColor = Theme.Background;
 
@@ -79,7 +79,7 @@ internal sealed class ScanHitHeader : Panel
     {
         Text = text,
         Top = 0,
-        Height = 22,
+        Height = ScanHitLayout.HeaderHeight,
         Font = Theme.Ui(7.5f, FontStyle.Bold),
         ForeColor = Theme.Muted,
         TextAlign = ContentAlignment.MiddleLeft,

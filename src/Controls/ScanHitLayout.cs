@@ -70,17 +70,17 @@ internal static class ScanHitLayout
 	public static ScanHitColumns Measure(int width)
 	{
 		const int left = Pad;
-		int watchL = width - 4 - WatchWidth;
-		int wakeL = watchL - 4 - WakeWidth;
-		int snmpL = wakeL - 4 - SnmpWidth;
-		int sslL = snmpL - 4 - SslWidth;
-		int portsL = sslL - 4 - PortsWidth;
-		int dnsL = portsL - 4 - DnsWidth;
-		int traceL = dnsL - 4 - TraceWidth;
+		int watchL = width - MiniGap - WatchWidth;
+		int wakeL = watchL - MiniGap - WakeWidth;
+		int snmpL = wakeL - MiniGap - SnmpWidth;
+		int sslL = snmpL - MiniGap - SslWidth;
+		int portsL = sslL - MiniGap - PortsWidth;
+		int dnsL = portsL - MiniGap - DnsWidth;
+		int traceL = dnsL - MiniGap - TraceWidth;
 		int pingLabelL = traceL - 6 - PingWidth;
 		const int ipLeft = left;
 		int ipW = IpWidth;
-		int tagLeft = ipLeft + ipW + 4;
+		int tagLeft = ipLeft + ipW + MiniGap;
 		int tagW = TagWidth;
 		int nameLeft = tagLeft + tagW + Pad;
 

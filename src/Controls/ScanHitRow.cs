@@ -119,7 +119,7 @@ internal sealed class ScanHitRow : Panel
             AutoSize = false,
             Top = 0,
             Height = RowHeight,
-            Width = 26,
+            Width = ScanHitLayout.TagWidth,
             Text = hit.IsSelf ? "you" : hit.IsGateway ? "gw" : "",
             Font = Theme.Ui(7.5f, FontStyle.Bold),
             ForeColor = Theme.Accent,
@@ -129,7 +129,7 @@ internal sealed class ScanHitRow : Panel
         _rtt = new Label
         {
             AutoSize = false,
-            Width = 50,
+            Width = ScanHitLayout.PingWidth,
             Height = RowHeight,
             Top = 0,
             Text = $"{hit.RoundtripMs} ms",
@@ -158,22 +158,22 @@ internal sealed class ScanHitRow : Panel
         // second request for the same row.
         _watch.Click += (_, _) => { if (!_watching) WatchRequested?.Invoke(Ip); };
 
-        _trace = Action("Trace route", ScanHitLayout.TraceWidth, actionTop);
+        _trace = ActionButton(ScanHitLayout.TraceLabel, ScanHitLayout.TraceWidth, actionTop);
         _trace.Click += (_, _) => TraceRequested?.Invoke(Ip);
 
-        _dns = Action("DNS lookup", ScanHitLayout.DnsWidth, actionTop);
+        _dns = ActionButton(ScanHitLayout.DnsLabel, ScanHitLayout.DnsWidth, actionTop);
         _dns.Click += (_, _) => DnsRequested?.Invoke(Ip);
 
-        _ports = Action("Port check", ScanHitLayout.PortsWidth, actionTop);
+        _ports = ActionButton(ScanHitLayout.PortsLabel, ScanHitLayout.PortsWidth, actionTop);
         _ports.Click += (_, _) => PortsRequested?.Invoke(Ip);
 
-        _ssl = Action("SSL", ScanHitLayout.SslWidth, actionTop);
+        _ssl = ActionButton(ScanHitLayout.SslLabel, ScanHitLayout.SslWidth, actionTop);
         _ssl.Click += (_, _) => SslRequested?.Invoke(Ip);
 
-        _snmp = Action("SNMP", ScanHitLayout.SnmpWidth, actionTop);
+        _snmp = ActionButton(ScanHitLayout.SnmpLabel, ScanHitLayout.SnmpWidth, actionTop);
         _snmp.Click += (_, _) => SnmpRequested?.Invoke(Ip);
 
-        _wake = Action("Wake on LAN", ScanHitLayout.WakeWidth, actionTop);
+        _wake = ActionButton(ScanHitLayout.WakeLabel, ScanHitLayout.WakeWidth, actionTop);
         // This passes the row rather than Ip, so a handler can read Mac and answer through
         // FlashWake.
         _wake.Click += (_, _) => WakeRequested?.Invoke(this);
@@ -209,7 +209,7 @@ internal sealed class ScanHitRow : Panel
     public void SetWatching(bool watching)
     {
         _watching = watching;
-        _watch.Text = watching ? "Watching" : "Watch";
+        _watch.Text = watching ? ScanHitLayout.WatchingLabel : ScanHitLayout.WatchLabel;
         _watch.ForeColor = watching ? Theme.Accent : Theme.Background;
         _watch.BackColor = watching ? Color.Transparent : Theme.Accent;
         _watch.Enabled = !watching;
@@ -437,7 +437,7 @@ internal sealed class ScanHitRow : Panel
     /// <summary>
     /// Action buttons are flat, borderless and skipped by Tab. Only the hover colour marks them.
     /// </summary>
-    private static Button Action(string text, int width, int top)
+    private static Button ActionButton(string text, int width, int top)
     {
         var b = new Button
         {
