@@ -59,7 +59,7 @@ internal static class SnmpMonitorService
                     endpoint, community, target.Version, target.WalkOid, cancellationToken,
                     Progress(count => progress?.Report(new SnmpProgress(
                         count == 0 ? "Walking OID…" : $"Walking OID · {count}",
-                        0.10 + 0.85 * Math.Min(1, count / 10000.0)))))
+                        0.10 + 0.85 * Math.Min(1, count / (double)SnmpClient.MaxWalk)))))
                     .ConfigureAwait(false);
                 progress?.Report(new SnmpProgress(
                     walked.Count == 0 ? "No bindings" : $"{walked.Count} binding{(walked.Count == 1 ? "" : "s")}",
@@ -74,7 +74,7 @@ internal static class SnmpMonitorService
                     [],
                     [.. walked.Select(ToBinding)],
                     DateTimeOffset.Now,
-                    walked.Count >= 10000);
+                    walked.Count >= SnmpClient.MaxWalk);
             }
 
             progress?.Report(new SnmpProgress("Querying system…", 0.12));
