@@ -19,7 +19,7 @@ internal static class SupportDump
         // The zzz offset is included so support can place the time relative to their own clock.
         var lines = new List<string>
         {
-            $"{"NetBench"} {version}  ·  {at.ToLocalTime():d MMM yyyy HH:mm zzz}",
+            $"{ProductInfo.Name} {version}  ·  {at.ToLocalTime():d MMM yyyy HH:mm zzz}",
             "",
         };
 
