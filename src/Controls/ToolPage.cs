@@ -189,7 +189,7 @@ internal sealed class ToolPage : Panel
         foreach (var record in result.Records)
             Add($"{record.Type,-6} {record.Name}  {record.Value}  TTL {record.Ttl}", Theme.Text);
         foreach (var check in result.Checks)
-            Add($"{check.Level,-4}  {check.Title} · {check.Detail}", Level((CertLevel)(int)check.Level));
+            Add($"{check.Level,-4}  {check.Title} · {check.Detail}", Level((CertLevel)check.Level));
     }
 
     private void ShowPorts(IReadOnlyList<PortCheckResult> results)
