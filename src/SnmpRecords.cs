@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 
-namespace TalleTec
 #nullable enable
-;
+namespace TalleTec;
 
 /// <summary>
 /// One row of an `ifTable` / `ifXTable` walk. <c>Status</c> is the
